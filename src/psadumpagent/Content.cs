@@ -76,7 +76,7 @@ namespace psadumpagent
         public void AddFileToContent(IContentOwner Object, CidType cidType, string file, object Owner, string filePrefix)
         {
             string name = m_fsCreator.getContentFileName(Owner, filePrefix);
-            using (ZipArchive zip = ZipFile.Open(Path.Combine(m_fsCreator.DumpDir, name), ZipArchiveMode.Create))
+            using (ZipArchive zip = new ZipArchive(File.Create(Path.Combine(m_fsCreator.DumpDir, name)), ZipArchiveMode.Create))
             {
                 zip.CreateEntryFromFile(file, filePrefix);
             }
@@ -89,7 +89,7 @@ namespace psadumpagent
         public void AddDirectoryToContent(IContentOwner Object, CidType cidType, string directory, object Owner, string filePrefix, string[] includes, string[] excludes)
         {
             string name = m_fsCreator.getContentFileName(Owner, filePrefix);
-            using (ZipArchive zip = ZipFile.Open(Path.Combine(m_fsCreator.DumpDir, name), ZipArchiveMode.Create))
+            using (ZipArchive zip = new ZipArchive(File.Create(Path.Combine(m_fsCreator.DumpDir, name)), ZipArchiveMode.Create))
             {
                 foreach (string file in Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories))
                 {
