@@ -1,7 +1,10 @@
+using System;
+using System.Collections.Generic;
 using System.Text;
 using psa100dump;
 using psadumpagent;
 using psadumpschema;
+using psadumpschema.Types;
 using System.IO;
 using System.Xml;
 using psa100dumpagent;
@@ -24,13 +27,29 @@ namespace psa111dumpagent.Dumpers
 		/// </summary>
 		public void DumpExtensionPackage(IPmmExtensionPackageOwner packageOwner)
 		{
+			try
+			{
+				var parameters = new Dictionary<string, string> { { "--backup", null }, { "-filter", createFilterForExtensionPackage(packageOwner) } };
+				string package = DumpEnv.execApiCli("extension", parameters).OutputString;
+				if (string.IsNullOrWhiteSpace(package))
+					return;
+				XmlDocument xmlDoc = new XmlDocument();
+				xmlDoc.LoadXml(package);
+				extractLogsFromExtensionPackage(xmlDoc);
+				extractInstructionsFromExtensionPackage(xmlDoc);
+				packageOwner.ExtensionPackage = new EmbeddedXml<string>(xmlDoc.DocumentElement.OuterXml);
+			}
+			catch (Exception ex)
+			{
+				DumpEnv.onError("Unable to dump extension package", ex);
+			}
 		}
 
 		private static void extractInstructionsFromExtensionPackage(XmlDocument xmlDoc)
 		{
 			// Removes instructions at the object, service and resource levels so that only data
 			// remains in the package XML.
-			foreach (XmlElement element in xmlDoc.DocumentElement.SelectNodes("/object/instructions|/object/service/instructions|/object/service/resource/instructions"))
+			foreach (XmlElement element in xmlDoc.DocumentElement.SelectNodes("object/instructions|object/service/instructions|object/service/resource/instructions"))
 			{
 				element.ParentNode.RemoveChild(element);
 			}
