@@ -122,10 +122,10 @@ namespace psa111dumpagent
 		/// <summary>
 		/// Same version split as the limits id, using the "permissionsId" subscription property.
 		/// </summary>
-		protected override string getDomainPermissiosCollectionId()
+		protected override string getDomainPermissionsCollectionId()
 		{
 			if (Config.getPSAVersion() < new Version("11.1.15"))
-				return base.getDomainPermissiosCollectionId();
+				return base.getDomainPermissionsCollectionId();
 
 			if (!m_subscriptionProperties.ContainsKey("permissionsId"))
 				return null;

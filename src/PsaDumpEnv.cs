@@ -71,7 +71,7 @@ namespace psa111dumpagent
             turnedOn = null;
             cpuUsage = null;
 
-            string appPoolName = (string.IsNullOrEmpty(poolName) ? "zalnotor" : poolName) + CommonEnv.CommonFunction.s_iisAppPoolTypeSiffexes[poolType];
+            string appPoolName = (string.IsNullOrEmpty(poolName) ? "zalnotor" : poolName) + CommonEnv.CommonFunction.s_iisAppPoolTypeSuffixes[poolType];
 
             // Embedded quotes are escaped so the name stays one quoted argument.
             string cmd = string.Format("--get-app-pool-cpu-limit --pool-name=\"{0}\"", appPoolName.Replace("\"", "\\\""));

@@ -105,7 +105,7 @@ namespace psa111dumpagent.Dumpers
 
 			XmlElement objectsNode = (XmlElement)filterRootNode.AppendChild(xmlDoc.CreateElement("objects"));
 			XmlElement objectNode = (XmlElement)objectsNode.AppendChild(xmlDoc.CreateElement("object"));
-			objectNode.SetAttribute("uuid", packageOwner.ExtenensionFilterUuid);
+			objectNode.SetAttribute("uuid", packageOwner.ExtensionFilterUuid);
 			objectNode.AppendChild(createServicesNode(xmlDoc));
 
 			StringBuilder sb = new StringBuilder();

@@ -71,7 +71,7 @@ namespace psa9dumpagent
             {
                 dumpDatabases();
                 subscription.limit = dumpCollection("SELECT limit_name, value FROM Limits WHERE id = '?'", getDomainLimitsCollectionId());
-                subscription.permission = dumpCollection("SELECT permission, value FROM Permissions WHERE id = '?'", getDomainPermissiosCollectionId());
+                subscription.permission = dumpCollection("SELECT permission, value FROM Permissions WHERE id = '?'", getDomainPermissionsCollectionId());
                 string overuse;
                 getOverusePolicyContainer().TryGetValue("overuse", out overuse);
                 subscription.overuse = overuse;
@@ -168,7 +168,7 @@ namespace psa9dumpagent
             return m_limitsId;
         }
 
-        protected virtual string getDomainPermissiosCollectionId()
+        protected virtual string getDomainPermissionsCollectionId()
         {
             return m_permissionsId;
         }

@@ -20,7 +20,7 @@ namespace psadumpagent
     /// </summary>
     public interface IPmmExtensionPackageOwner
     {
-        string ExtenensionFilterUuid { get; }
+        string ExtensionFilterUuid { get; }
         EmbeddedXml<string> ExtensionPackage { set; }
     }
 

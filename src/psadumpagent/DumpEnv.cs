@@ -49,7 +49,7 @@ namespace psadumpagent
         {
             public enum IisAppPoolTypes { Server, Domain }
 
-            public static readonly Dictionary<IisAppPoolTypes, string> s_iisAppPoolTypeSiffexes = new Dictionary<IisAppPoolTypes, string>
+            public static readonly Dictionary<IisAppPoolTypes, string> s_iisAppPoolTypeSuffixes = new Dictionary<IisAppPoolTypes, string>
             {
                 { IisAppPoolTypes.Server, "ServerPool" },
                 { IisAppPoolTypes.Domain, "DomainPool" },

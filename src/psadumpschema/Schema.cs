@@ -33,7 +33,7 @@ namespace psadumpschema
         public List<Cid> content = new List<Cid>();
 
         public List<Cid> Content { get { return content; } }
-        public string ExtenensionFilterUuid { get { return uuid; } }
+        public string ExtensionFilterUuid { get { return uuid; } }
         public EmbeddedXml<string> ExtensionPackage { set { extensionPackage = value; } }
     }
 
@@ -65,7 +65,7 @@ namespace psadumpschema
         public List<Domain> domain = new List<Domain>();
         public EmbeddedXml<string> extensionPackage;
 
-        public string ExtenensionFilterUuid { get { return uuid; } }
+        public string ExtensionFilterUuid { get { return uuid; } }
         public EmbeddedXml<string> ExtensionPackage { set { extensionPackage = value; } }
     }
 
@@ -114,7 +114,7 @@ namespace psadumpschema
         public List<Site> site = new List<Site>();
         public EmbeddedXml<string> extensionPackage;
 
-        public string ExtenensionFilterUuid { get { return uuid; } }
+        public string ExtensionFilterUuid { get { return uuid; } }
         public EmbeddedXml<string> ExtensionPackage { set { extensionPackage = value; } }
     }
 
