@@ -63,13 +63,13 @@ namespace psa111dumpagent
 		/// </summary>
 		protected void dumpDomainParams()
 		{
-			var level = new List<NameValueElement>();
+			var domainParameters = new List<NameValueElement>();
 			foreach (var param in domainParams)
 			{
-				level.Add(new NameValueElement(param.Key, System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(param.Value))));
+				domainParameters.Add(new NameValueElement(param.Key, System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(param.Value))));
 			}
 
-			if (level.Count > 0)
+			if (domainParameters.Count > 0)
 			{
 				if (null == Domain.properties)
 				{
@@ -77,7 +77,7 @@ namespace psa111dumpagent
 				}
 				// Any domParams already present are replaced, not merged.
 				Domain.properties.domParams = new DomainParamters();
-				Domain.properties.domParams.param = level;
+				Domain.properties.domParams.param = domainParameters;
 			}
 		}
 
@@ -146,16 +146,16 @@ namespace psa111dumpagent
 			}
 
 			DumpEnv.addDebug("Dump phosting content");
-			var dumpVhosts = DumpEnv.DumpFunction.dumpVirtualDirs(Domain.name, null);
-			if (!string.IsNullOrWhiteSpace(dumpVhosts))
-				ret.preferences.virtualDirs = new EmbeddedXml<string>(dumpVhosts);
+			var virtualDirs = DumpEnv.DumpFunction.dumpVirtualDirs(Domain.name, null);
+			if (!string.IsNullOrWhiteSpace(virtualDirs))
+				ret.preferences.virtualDirs = new EmbeddedXml<string>(virtualDirs);
 
 			// Error documents are dumped only when errdocs is explicitly true; null counts as off.
 			if ((ret.errdocs != null) && (ret.errdocs.Value == true))
 			{
-				var dumpErrrdocs = DumpEnv.DumpFunction.dumpErrorDocs(Domain.name, null);
-				if (!string.IsNullOrEmpty(dumpErrrdocs))
-					addStringDataToContent(ret, CidType.CID_TYPE_string, new string[] { dumpErrrdocs }, ret, "errdocscfg");
+				var errorDocs = DumpEnv.DumpFunction.dumpErrorDocs(Domain.name, null);
+				if (!string.IsNullOrEmpty(errorDocs))
+					addStringDataToContent(ret, CidType.CID_TYPE_string, new string[] { errorDocs }, ret, "errdocscfg");
 			}
 
 			if (!Directory.Exists(DomainRootDir))

@@ -25,7 +25,7 @@ namespace psa111dumpagent
     /// </summary>
     public class SiteAppDumpObject : psa110dumpagent.SiteAppDumpObject
     {
-        private Dictionary<string, List<ApsMailServices>> m_mailAspectServices = new Dictionary<string, List<ApsMailServices>>();
+        private Dictionary<string, List<ApsMailServices>> m_apsMailServices = new Dictionary<string, List<ApsMailServices>>();
 
         public SiteAppDumpObject(Psa9DumpAgent dumpAgent, Site domain)
             : base(dumpAgent, domain)
@@ -45,9 +45,9 @@ namespace psa111dumpagent
 
             foreach (MailUser user in mailUsers)
             {
-                if (m_mailAspectServices.ContainsKey(user.id))
+                if (m_apsMailServices.ContainsKey(user.id))
                 {
-                    foreach (ApsMailServices asps in m_mailAspectServices[user.id])
+                    foreach (ApsMailServices asps in m_apsMailServices[user.id])
                     {
                         user.apsServices.apsService.Add(new ApsService{
                             resourceregistryId = new ApsRegistryId(asps.ResourceRegistryId),
@@ -67,12 +67,12 @@ namespace psa111dumpagent
             {
                 // Throws if a mail-user node lacks id or aps-registry-id.
                 string user_id = node.SelectSingleNode("id").Value;
-                if (!m_mailAspectServices.ContainsKey(user_id))
+                if (!m_apsMailServices.ContainsKey(user_id))
                 {
-                    m_mailAspectServices[user_id] = new List<ApsMailServices>();    
+                    m_apsMailServices[user_id] = new List<ApsMailServices>();    
                 }
                 
-                List<ApsMailServices> serviceList = m_mailAspectServices[user_id];
+                List<ApsMailServices> serviceList = m_apsMailServices[user_id];
                 ApsMailServices service = new ApsMailServices();
                 service.ApplicationRegistryId = appInfo.apsRegistryId.Value;
                 service.ResourceRegistryId = node.SelectSingleNode("aps-registry-id").Value;

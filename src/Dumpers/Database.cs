@@ -91,19 +91,19 @@ namespace psa111dumpagent.Dumpers
 		{
 			// MySQL comes first and MSSQL second. A property whose server id is not in the loaded
 			// table is ignored. An empty result gives null rather than an empty element.
-			var loginRecords = new List<psadumpschema.DbServer>(3);
+			var defaultServers = new List<psadumpschema.DbServer>(3);
 			if (nameValueTableData.ContainsKey("default_server_mysql") && m_dbServers.ContainsKey(nameValueTableData["default_server_mysql"]))
-				loginRecords.Add(m_dbServers[nameValueTableData["default_server_mysql"]]);
+				defaultServers.Add(m_dbServers[nameValueTableData["default_server_mysql"]]);
 			if (nameValueTableData.ContainsKey("default_server_mssql") && m_dbServers.ContainsKey(nameValueTableData["default_server_mssql"]))
-				loginRecords.Add(m_dbServers[nameValueTableData["default_server_mssql"]]);
+				defaultServers.Add(m_dbServers[nameValueTableData["default_server_mssql"]]);
 
 			DbServers ret;
-			if (loginRecords.Count == 0)
+			if (defaultServers.Count == 0)
 				ret = null;
 			else
 			{
 				ret = new DbServers();
-				ret.dbServer = loginRecords;
+				ret.dbServer = defaultServers;
 			}
 
 			return ret;
