@@ -100,7 +100,7 @@ namespace psa111dumpagent
 			{
 				this.Domain.databases = new Databases();
 			}
-			var dbUsers = ((Psa9DumpAgent)DumpAgent).DumpersFactory.DatabaseDumper.DumpDbUsers(Domain);
+			var dbUsers = DumpAgent.DumpersFactory.DatabaseDumper.DumpDbUsers(Domain);
 			this.Domain.databases.dbusers = new DbUsers();
 			this.Domain.databases.dbusers.dbuser = dbUsers;
 		}

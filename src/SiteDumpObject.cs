@@ -125,20 +125,11 @@ namespace psa111dumpagent
         {
             Types.Forwarding forwarding = this.dumpForwarding();
 
-            PSASQLRecordSet rs = this.Db.query("SELECT * FROM forwarding WHERE dom_id = ?", Domain.id);
-            try
+            using (PSASQLRecordSet rs = this.Db.query("SELECT * FROM forwarding WHERE dom_id = ?", Domain.id))
             {
                 if (rs.next())
                 {
                     forwarding.httpcode = rs.getItemByName("http_code");	
-                }
-            }
-            finally
-            {
-                // The record set is disposed even if reading the row throws.
-                if (rs != null)
-                {
-                    rs.Dispose();
                 }
             }
 
