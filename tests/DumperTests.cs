@@ -67,7 +67,7 @@ namespace psa111dumpagent.Tests
                 Assert.Equal("bound", databases.XPathSelectElement("database[name='shop']/dbuser/login").Value);
                 XElement user = databases.XPathSelectElement("dbusers/dbuser");
                 Assert.Equal("free", user.Element("login").Value);
-                Assert.Equal("mysql|db1|3306", string.Join("|", user.Element("dbServer").Elements().Select(e => e.Value)));
+                Assert.Equal("mysql|db1|3306", Panel.Values(user, "dbServer/*"));
                 Assert.Single(databases.XPathSelectElements("dbusers/dbuser"));
                 Assert.Contains("ERROR: Cannot backup DB user 'bad'", panel.Log);
             }
@@ -112,7 +112,7 @@ namespace psa111dumpagent.Tests
                 panel.Sql("INSERT INTO hotlink_prot VALUES (10, 'jpg gif', 'true'), (11, 'png', 'false'); INSERT INTO hotlink_friends VALUES (10, 'friend.test')");
                 XElement protection = panel.Dump().XPathSelectElement("//domain[name='hot.test']/hotlinkProtection");
 
-                Assert.Equal("true|jpg gif|friend.test", string.Join("|", protection.Elements().Select(e => e.Value)));
+                Assert.Equal("true|jpg gif|friend.test", Panel.Values(protection, "*"));
                 Assert.Equal("jpg gif", panel.Agent().DumpersFactory.HotlinkProtectionDumper.dumpHotlinkProtection("10", "11").extensions);
             }
         }

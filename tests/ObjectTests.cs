@@ -3,16 +3,12 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 using psadumpagent;
 using Xunit;
+using static psa111dumpagent.Tests.Panel;
 
 namespace psa111dumpagent.Tests
 {
     public class ObjectTests
     {
-        private static string Values(XElement element, string xpath)
-        {
-            return string.Join("|", element.XPathSelectElements(xpath).Select(e => e.Value));
-        }
-
         [Theory]
         [InlineData("11.1.14", "a=old", "p=old", "", "", "", "userData logs")]
         [InlineData("11.5.19", "a=new", "", "false", "fastcgi|7.4", "KEY", "CID_TYPE_string userData logs system")]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using System.Xml.XPath;
 using MySqlConnector;
 using psadumpagent;
 using Xunit;
@@ -21,6 +22,14 @@ namespace psa111dumpagent.Tests
         private readonly string m_db = "psatest_" + Guid.NewGuid().ToString("N");
         public readonly string Dir = Directory.CreateTempSubdirectory("psatest").FullName;
         public string Log;
+
+        /// <summary>
+        /// The values of the elements that the XPath selects, joined by '|'.
+        /// </summary>
+        public static string Values(XNode node, string xpath)
+        {
+            return string.Join("|", node.XPathSelectElements(xpath).Select(e => e.Value));
+        }
 
         public Panel(string version = "11.5.30")
         {

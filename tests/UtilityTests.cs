@@ -30,7 +30,7 @@ namespace psa111dumpagent.Tests
                 Assert.Throws<ArgumentException>(() => env.GetIisAppPoolCpuUsageSettings(PoolTypes.Domain, "", out _, out _));
 
                 panel.Write(panel.Root("var/apppools/zalnotorServerPool"), "4294967295\n");
-                Assert.Equal("false|-1", string.Join("|", panel.Dump().XPathSelectElement("/dump/server/iisAppPool").Elements().Select(e => e.Value)));
+                Assert.Equal("false|-1", Panel.Values(panel.Dump(), "/dump/server/iisAppPool/*"));
             }
         }
 
